@@ -65,8 +65,8 @@ internal static class SpriteSwapper {
     private static readonly MethodInfo MemberwiseCloneMethod =
         typeof(MTexture).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-    /// <summary>The atlases whose textures get paired and swapped.</summary>
-    private static readonly List<Atlas> Atlases = new();
+    /// <summary>The atlases whose textures get paired and swapped, as the game has them now.</summary>
+    private static List<Atlas> Atlases => new() { GFX.Gui, GFX.Journal };
 
     /// <summary>
     /// Run at LoadContent before <see cref="Apply"/>
