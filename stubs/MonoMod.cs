@@ -17,6 +17,7 @@ namespace MonoMod {
         private static readonly Harmony Harmony = new("DarkTheme.Stubs.MonoMod");
         private static readonly Dictionary<MethodBase, List<Delegate>> Hooks = new(), Manipulators = new();
         private static readonly Dictionary<MethodBase, Action<object[]>> Originals = new();
+        private static readonly Dictionary<(MethodBase, int), Delegate> Origs = new();
         // The method whose next call runs its own body, for the innermost orig.
         [ThreadStatic] private static MethodBase Bypass;
 
@@ -28,6 +29,7 @@ namespace MonoMod {
             Dictionary<MethodBase, List<Delegate>> table = hook is ILContext.Manipulator ? Manipulators : Hooks;
             if (!table.TryGetValue(method, out List<Delegate> list)) table[method] = list = new();
             if (add) list.Add(hook); else list.Remove(hook);
+            Origs.Clear();
             Harmony.Unpatch(method, HarmonyPatchType.All, Harmony.Id);
             bool hooked = Hooks.GetValueOrDefault(method)?.Count > 0, manipulated = Manipulators.GetValueOrDefault(method)?.Count > 0;
             if (hooked || manipulated) {
@@ -57,11 +59,13 @@ namespace MonoMod {
                 return;
             }
             Delegate hook = Hooks[method][level];
-            Type origType = hook.Method.GetParameters()[0].ParameterType;
-            ParameterExpression[] ps = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
-            Delegate orig = Expression.Lambda(origType, Expression.Call(typeof(Detours).GetMethod(nameof(Run)),
-                Expression.Constant(method, typeof(MethodBase)), Expression.Constant(level - 1),
-                Expression.NewArrayInit(typeof(object), ps.Select(p => Expression.Convert(p, typeof(object))))), ps).Compile();
+            if (!Origs.TryGetValue((method, level), out Delegate orig)) {
+                Type origType = hook.Method.GetParameters()[0].ParameterType;
+                ParameterExpression[] ps = origType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
+                Origs[(method, level)] = orig = Expression.Lambda(origType, Expression.Call(typeof(Detours).GetMethod(nameof(Run)),
+                    Expression.Constant(method, typeof(MethodBase)), Expression.Constant(level - 1),
+                    Expression.NewArrayInit(typeof(object), ps.Select(p => Expression.Convert(p, typeof(object))))), ps).Compile();
+            }
             hook.Method.Invoke(hook.Target, BindingFlags.DoNotWrapExceptions, null, args.Prepend(orig).ToArray(), null);
         }
 
