@@ -1,13 +1,10 @@
 using Monocle;
-using MonoMod;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.CompilerServices;
 using FMOD.Studio;
 using Microsoft.Xna.Framework;
 using static Celeste.TextMenu;

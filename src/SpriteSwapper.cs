@@ -1,12 +1,7 @@
 using Monocle;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System;
-using System.Collections.Generic;
-using System.IO;
 
 namespace Celeste.Mod.DarkTheme;
 
