@@ -135,8 +135,7 @@ internal static class SpriteSwapper {
                 int n = key.LastIndexOf('/');
                 string leaf = key.Substring(n + 1);
 
-    
-                    string prefix = PrefixOf(leaf);
+                string prefix = PrefixOf(leaf);
                 if (prefix != null) {
                     themed.Add(new ThemedSprite {
                         Key      = key,
@@ -179,7 +178,6 @@ internal static class SpriteSwapper {
                                         $"using '{into}'.");
                                 } else {
                                     Logging.Warn(
-                                       
                                         $"'{ts.Key}' matches several originals ({string.Join(", ", keys)}). " +
                                         $"Move it into the folder of the one you want.");
                                 }
@@ -198,7 +196,7 @@ internal static class SpriteSwapper {
                     }
 
                 // For each original, pick the variant matching the theme,
-                // NOTE: and write it into the ORIGINAL's object in place, so
+                // and write it into the ORIGINAL's object in place, so
                 // every sprite (including already-created ones) picks it up.
                 foreach (var (baseKey, variants) in variantsOf) {
                     MTexture orig = map[baseKey];
