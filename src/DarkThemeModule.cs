@@ -207,8 +207,7 @@ public class DarkThemeModule : EverestModule {
     public override void CreateModMenuSection(TextMenu menu, bool inGame, EventInstance snapshot) {
 
         CreateModMenuSectionHeader(menu, inGame, snapshot);
-        Option<SpriteTheme> themeOption = new Option<SpriteTheme>(
-           "Theme");
+        Option<SpriteTheme> themeOption = new Option<SpriteTheme>("Theme");
         themeOption.Add("Light theme",                    SpriteTheme.Light,         Settings.Theme == SpriteTheme.Light);
         themeOption.Add("Low brightness",                 SpriteTheme.LowBrightness, Settings.Theme == SpriteTheme.LowBrightness);
         themeOption.Add("Inverted theme",                 SpriteTheme.Inverted,      Settings.Theme == SpriteTheme.Inverted);
